@@ -570,7 +570,7 @@ namespace SOLNOTEC.Devices
             // absent.
             foreach (TeslaVehicle car in gone)
                 {
-                car.setOnline(false);
+                car.enter(false);
                 car.derive();
                 onUpdate?.Invoke(car);
                 }
@@ -615,7 +615,7 @@ namespace SOLNOTEC.Devices
                     car.onConsole = onConsole;
                     // The car's own commands are routed through commandAsync and so through the
                     // queue.
-                    car.command = commandAsync;
+                    car.applyHook = commandAsync;
 
                     cars[vin] = car;
                     }
@@ -623,7 +623,7 @@ namespace SOLNOTEC.Devices
 
             // The listed state is applied before the data read, and the read does not ask the car
             // to wake.
-            car.setState(state);
+            car.enter(state);
             ask(car, true, gen);
 
             // On a stale answer the car stays in the dictionary, but nothing is announced.
@@ -812,7 +812,7 @@ namespace SOLNOTEC.Devices
 
             foreach (TeslaVehicle car in list)
                 {
-                car.setOnline(false);
+                car.enter(false);
                 car.derive();
                 onUpdate?.Invoke(car);
                 }
@@ -857,7 +857,7 @@ namespace SOLNOTEC.Devices
                 // A car whose read failed is still set online here, overriding the offline mark
                 // that ask may have made, because the service itself is reachable again.
                 if (!answered)
-                    car.setOnline(true);
+                    car.enter(true);
 
                 car.derive();
                 onUpdate?.Invoke(car);
@@ -933,7 +933,7 @@ namespace SOLNOTEC.Devices
                     : (DateTime?)null;
 
                 if (data != null)
-                    alert = car.receive(data, time);
+                    alert = car.enter(data, time);
 
                 // The state arrives either as a plain value or as an object that wraps it under
                 // its own state field.
@@ -943,13 +943,13 @@ namespace SOLNOTEC.Devices
 
                 string state = TeslaVehicle.text(stateToken);
                 if (state != null)
-                    car.setState(state);
+                    car.enter(state);
 
                 // An event with neither data nor state leaves the car untouched and unannounced.
                 if (data == null && state == null)
                     return;
 
-                car.setOnline(true);
+                car.enter(true);
                 car.derive();
 
                 if (gen != generation)
@@ -1108,8 +1108,8 @@ namespace SOLNOTEC.Devices
                 // null to receive.
                 if (outcome == HttpOutcome.Ok)
                     {
-                    car.setOnline(true);
-                    string alert = car.receive(body?["results"] as JObject);
+                    car.enter(true);
+                    string alert = car.enter(body?["results"] as JObject);
                     car.derive();
 
                     if (alert != null)
@@ -1123,10 +1123,10 @@ namespace SOLNOTEC.Devices
                 if (status == 408)
                     {
                     // the car is just waking
-                    car.setOnline(true);
+                    car.enter(true);
 
                     if (car.state.Length == 0)
-                        car.setState("waking");
+                        car.enter("waking");
 
                     car.derive();
                     return true;
@@ -1135,7 +1135,7 @@ namespace SOLNOTEC.Devices
                 // No answer or a Later outcome marks the car offline quietly, with no error.
                 if (outcome == HttpOutcome.NoAnswer || outcome == HttpOutcome.Later)
                     {
-                    car.setOnline(false);
+                    car.enter(false);
                     car.derive();
                     return false;
                     }
@@ -1246,7 +1246,7 @@ namespace SOLNOTEC.Devices
             if (work == null || !work.TryEnqueue(() => command(car, id, value, prevFlag, prevValue, gen)))
                 {
                 onError?.Invoke("Unable to attempt " + car.Name + ", as the driver is not linked to the service");
-                car.receive(id, prevFlag, prevValue);
+                car.signal(id, prevFlag, prevValue);
                 onUpdate?.Invoke(car);
                 }
             }
@@ -1273,7 +1273,7 @@ namespace SOLNOTEC.Devices
 
             // Read before the command is sent, so a failure puts back the values held at this
             // moment.
-            car.receive(id, out bool? flag, out double? level);
+            car.desired(id, out bool? flag, out double? level);
 
             // Uses the current generation, so the stale check in command passes unless a relink
             // happens during the call.
@@ -1308,7 +1308,7 @@ namespace SOLNOTEC.Devices
                 // A command queued before a relink restores the car and sends nothing.
                 if (gen != generation)
                     {
-                    car.receive(id, prevFlag, prevValue);
+                    car.signal(id, prevFlag, prevValue);
                     onUpdate?.Invoke(car);
                     return false;
                     }
@@ -1371,7 +1371,7 @@ namespace SOLNOTEC.Devices
                     case "temp":
                         // The car's convvalue turns the value into the temperature sent, and the
                         // same figure goes to both seats.
-                        double temp = car.convvalue(value);
+                        double temp = car.toCelsius(value);
                         path = "set_temps";
                         what = "set temperature";
                         body["driver_temp"] = temp;
@@ -1457,7 +1457,7 @@ namespace SOLNOTEC.Devices
 
                     // A successful wake records the state answered.
                     if (path == null)
-                        car.setState("answered");
+                        car.enter("answered");
 
                     // Unless the stream has reported for this car within 10, the data is read
                     // directly, asking the car to wake, so the command's effect shows.
@@ -1491,7 +1491,7 @@ namespace SOLNOTEC.Devices
                     onInvalidToken?.Invoke();
 
                 // The car is put back to the value held before the command, then announced.
-                car.receive(id, prevFlag, prevValue);
+                car.signal(id, prevFlag, prevValue);
                 onUpdate?.Invoke(car);
                 return false;
                 }
@@ -1500,7 +1500,7 @@ namespace SOLNOTEC.Devices
                 onException?.Invoke($"Entered command() with {car.vin} {id}", e);
                 // An exception also restores the previous value, so a command that fails partway
                 // leaves no changed value behind.
-                car.receive(id, prevFlag, prevValue);
+                car.signal(id, prevFlag, prevValue);
                 onUpdate?.Invoke(car);
                 return false;
                 }
