@@ -27,8 +27,8 @@ namespace SOLNOTEC.Devices
     public class SOLNOTECTeslemetry : SOLNOTECBaseActions
         {
         /// <summary>
-        /// Raised with a car and the text that the car's receive returned, after a stream event or
-        /// a data read; it is not raised when receive returned null.
+        /// Raised with a car and the text that the car's enter returned, after a stream event or
+        /// a data read; it is not raised when enter returned null.
         /// </summary>
         public Action<TeslaVehicle, string> onAlert;
 
@@ -927,7 +927,7 @@ namespace SOLNOTEC.Devices
 
                 DateTime created;
                 // createdAt is read as UTC and converted to local time; a missing or unparseable
-                // value gives a null time to receive.
+                // value gives a null time to enter.
                 DateTime? time = DateTime.TryParse(TeslaVehicle.text(body["createdAt"]), CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal, out created)
                     ? created.ToLocalTime()
                     : (DateTime?)null;
@@ -1105,7 +1105,7 @@ namespace SOLNOTEC.Devices
                     return false;
 
                 // An Ok answer hands its results object to the car; a body without results passes
-                // null to receive.
+                // null to enter.
                 if (outcome == HttpOutcome.Ok)
                     {
                     car.enter(true);
@@ -1253,7 +1253,7 @@ namespace SOLNOTEC.Devices
 
         /// <summary>
         /// Runs the command on the caller's thread rather than the queue, and returns whether the
-        /// car accepted it. The values that the car's out-parameter receive fills in are passed as
+        /// car accepted it. The values that the car's out-parameter desired fills in are passed as
         /// the ones to restore on failure.
         /// </summary>
         public bool sendCommand(string vin, string id, double value = 0)
@@ -1369,7 +1369,7 @@ namespace SOLNOTEC.Devices
                         break;
 
                     case "temp":
-                        // The car's convvalue turns the value into the temperature sent, and the
+                        // The car's toCelsius turns the value into the temperature sent, and the
                         // same figure goes to both seats.
                         double temp = car.toCelsius(value);
                         path = "set_temps";
@@ -1378,7 +1378,7 @@ namespace SOLNOTEC.Devices
                         body["passenger_temp"] = temp;
                         break;
 
-                    case "front":
+                    case "frunk":
                         path = "actuate_trunk";
                         what = "open front trunk";
                         body["which_trunk"] = "front";

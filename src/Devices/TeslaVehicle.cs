@@ -984,7 +984,7 @@ namespace SOLNOTEC.Devices
             // is skipped, so the fields from that section keep their last values.
             JObject climate = data["climate_state"] as JObject;
             JObject vehicle = data["vehicle_state"] as JObject;
-            JObject config = data["vehicle_config"] as JObject;
+            JObject config = data["gui_settings"] as JObject;
 
             lock (stateLock)
             {
@@ -1006,8 +1006,8 @@ namespace SOLNOTEC.Devices
                 {
                     // Each unit flag changes only when its text is present, so a document without
                     // them keeps the earlier units.
-                    string distanceUnit = text(config["trim_badging"]);
-                    string temperatureUnit = text(config["side_dot_type"]);
+                    string distanceUnit = text(config["gui_distance_units"]);
+                    string temperatureUnit = text(config["gui_temperature_units"]);
                     if (distanceUnit != null)
                     {
                         setMetric(distanceUnit.StartsWith(cKmUnit,
