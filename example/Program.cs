@@ -1,6 +1,7 @@
 /*
  * Does the host's part for the driver: links it to the cloud service with the token and base URL
- * from the arguments (--token, --url) or the environment (SOLNOTEC_TOKEN, SOLNOTEC_URL), prints
+ * from the arguments (--token, --url) or the environment (SOLNOTEC_TOKEN, SOLNOTEC_URL), and the
+ * polling interval in seconds from --poll or SOLNOTEC_POLL (0, no polling, when absent), prints
  * what the driver reports (its diagnostic text too with --console) and runs typed commands.
  */
 using System;
@@ -22,9 +23,11 @@ namespace SOLNOTEC.Example
         {
             string token = option(args, "--token") ?? Environment.GetEnvironmentVariable("SOLNOTEC_TOKEN");
             string url = option(args, "--url") ?? Environment.GetEnvironmentVariable("SOLNOTEC_URL");
+            int poll;
+            int.TryParse(option(args, "--poll") ?? Environment.GetEnvironmentVariable("SOLNOTEC_POLL"), out poll);
             TextWriter print = TextWriter.Synchronized(output);
 
-            SOLNOTECTeslemetry driver = new SOLNOTECTeslemetry { baseUrl = url, token = token };
+            SOLNOTECTeslemetry driver = new SOLNOTECTeslemetry { baseUrl = url, token = token, pollingSeconds = poll };
             if (args.Contains("--console"))
                 driver.setConsole(print.WriteLine);
             driver.onError = e => print.WriteLine("error: " + e);
