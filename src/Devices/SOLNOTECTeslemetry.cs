@@ -33,12 +33,12 @@ namespace SOLNOTEC.Devices
         public Action<TeslaVehicle, string> onAlert;
 
         // the account token and the Teslemetry API root
-        private string oldToken = string.Empty;
+        private string accountToken = string.Empty;
         /// <summary>
         /// Read only through baseOrigin, which falls back to this same root when the value is blank
         /// and appends a trailing slash.
         /// </summary>
-        private string oldBaseUrl = "https://api.teslemetry.com";
+        private string apiRoot = "https://api.teslemetry.com";
         /// <summary>
         /// Timeout in seconds for the vehicle-list and stream connections; it is read when Link
         /// creates them, so a change applies from the next Link.
@@ -66,7 +66,7 @@ namespace SOLNOTEC.Devices
         // check), one for the commands and one for the stream
         private SOLNOTECHttp vehiclesHttp;
         /// <summary>
-        /// Replaced under sync by Link and set to null by recreateHttp; command reads it under sync
+        /// Replaced under sync by Link and set to null by tearDown; command reads it under sync
         /// and only while its generation still matches.
         /// </summary>
         private SOLNOTECHttp commandHttp;
@@ -86,7 +86,7 @@ namespace SOLNOTEC.Devices
         private SOLNOTECPolling pollingThread;
         /// <summary>
         /// Only one retry is pending at a time, because scheduleRetry disposes the previous timer
-        /// before creating a new one and recreateHttp disposes it on teardown.
+        /// before creating a new one and tearDown disposes it.
         /// </summary>
         private SOLNOTECTimer retryTimer;
         /// <summary>
@@ -148,8 +148,8 @@ namespace SOLNOTEC.Devices
         /// </summary>
         public string token
             {
-            get { return oldToken; }
-            set { oldToken = value; }
+            get { return accountToken; }
+            set { accountToken = value; }
             }
 
         /// <summary>
@@ -157,8 +157,8 @@ namespace SOLNOTEC.Devices
         /// </summary>
         public string baseUrl
             {
-            get { return oldBaseUrl; }
-            set { oldBaseUrl = value; }
+            get { return apiRoot; }
+            set { apiRoot = value; }
             }
 
         public int timeoutSeconds
@@ -282,7 +282,7 @@ namespace SOLNOTEC.Devices
                         if (http.Outcome == HttpOutcome.Refused)
                             return false;
 
-                        return http.Succeeded ? true : (bool?)null;
+                        return http.Succeeded ? true : null;
                         }
                     }
                 }
@@ -308,7 +308,7 @@ namespace SOLNOTEC.Devices
                 {
                 // Winds up the previous session first. That also raises generation, so the old
                 // stream, timer, poll and queued commands drop their results.
-                recreateHttp();
+                tearDown();
 
                 int mygen;
 
@@ -648,7 +648,7 @@ namespace SOLNOTEC.Devices
 
             try
                 {
-                recreateHttp();
+                tearDown();
                 isLinked = false;
                 }
             catch (Exception e)
@@ -658,15 +658,15 @@ namespace SOLNOTEC.Devices
             }
 
         // =================================================================
-        // recreateHttp
+        // tearDown
         // Drops the polling thread, the retry timer, the connections and the command queue,
         // so a further call works from a clean slate
         // =================================================================
-        private void recreateHttp()
+        private void tearDown()
             {
             // The references are swapped out under sync, and the slow disposals happen after the
             // lock is released.
-            onConsole?.Invoke("Entered recreateHttp()");
+            onConsole?.Invoke("Entered tearDown()");
 
             // gathered while the lock is held so the queue and connections can be wound
             // up after it is let go
@@ -930,7 +930,7 @@ namespace SOLNOTEC.Devices
                 // value gives a null time to enter.
                 DateTime? time = DateTime.TryParse(TeslaVehicle.text(body["createdAt"]), CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal, out created)
                     ? created.ToLocalTime()
-                    : (DateTime?)null;
+                    : null;
 
                 if (data != null)
                     alert = car.enter(data, time);
