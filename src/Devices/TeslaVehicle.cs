@@ -119,7 +119,7 @@ namespace SOLNOTEC.Devices
         private static readonly string[] doors = { cDriverFront, cPassengerFront, cDriverRear, cPassengerRear, cRearTrunk, cFrontTrunk };
 
         /// <summary>Called with each control the device is asked to change.</summary>
-        internal System.Action<TeslaVehicle, string, double, bool?, double?> applyHook;
+        internal Action<TeslaVehicle, string, double, bool?, double?> applyHook;
         /// <summary>The battery level, as a percent.</summary>
         private int? _batteryLevel;
         /// <summary>The remaining driving range, in miles.</summary>
@@ -173,7 +173,7 @@ namespace SOLNOTEC.Devices
 
         #endregion
 
-        #region AppStart
+        #region Construction
 
         /// <summary>
         /// Creates a Tesla vehicle appliance.
@@ -641,7 +641,7 @@ namespace SOLNOTEC.Devices
                 // Three-valued: null while no charging state has been seen, false for the
                 // disconnected text, and true for any other text, including stopped or complete.
                 // alert and derive both rely on the null case.
-                return chargingState.Length == 0 ? (bool?)null
+                return chargingState.Length == 0 ? null
                     : chargingState != cDisconnected;
             }
         }
@@ -803,8 +803,8 @@ namespace SOLNOTEC.Devices
                     case sPort: _portOpen = on; break;
                     // The cast truncates toward zero, so a confirmed 80.9 stores 80; a null value
                     // clears the field, and charging() then leaves the limit line out.
-                    case sLimit: _chargeLimit = value.HasValue ? (int)value.Value : (int?)null; break;
-                    case sAmps: _chargeAmps = value.HasValue ? (int)value.Value : (int?)null; break;
+                    case sLimit: _chargeLimit = value.HasValue ? (int)value.Value : null; break;
+                    case sAmps: _chargeAmps = value.HasValue ? (int)value.Value : null; break;
                     // Stored as given, already in Celsius, with no half-degree rounding.
                     case sTemp: _setC = value; break;
                 }
@@ -872,13 +872,13 @@ namespace SOLNOTEC.Devices
             onConsole?.Invoke("Tesla.Vehicle:" + ID + " apply");
             // Runs only from the enter overloads, which hold stateLock. Every control id gets an
             // entry, and unknown values are stored as null, which the internal signal skips.
-            pending[sLock] = flow(locked);
-            pending[sClimate] = flow(climateOn);
-            pending[sSentry] = flow(sentryOn);
-            pending[sPort] = flow(portOpen);
+            pending[sLock] = asNumber(locked);
+            pending[sClimate] = asNumber(climateOn);
+            pending[sSentry] = asNumber(sentryOn);
+            pending[sPort] = asNumber(portOpen);
             // The limit and amps are widened to double; a null stays null.
-            pending[sLimit] = chargeLimit.HasValue ? chargeLimit.Value : (double?)null;
-            pending[sAmps] = chargeAmps.HasValue ? chargeAmps.Value : (double?)null;
+            pending[sLimit] = chargeLimit;
+            pending[sAmps] = chargeAmps;
             pending[sTemp] = setC;
         }
 
@@ -887,10 +887,10 @@ namespace SOLNOTEC.Devices
         /// </summary>
         /// <param name="on">The switch state.</param>
         /// <returns>1 or 0, or null if the state is unknown.</returns>
-        private static double? flow(bool? on)
+        private static double? asNumber(bool? on)
         {
             // True gives 1, false gives 0, and null stays null.
-            return on.HasValue ? (on.Value ? 1d : 0d) : (double?)null;
+            return on.HasValue ? (on.Value ? 1d : 0d) : null;
         }
 
         /// <summary>
