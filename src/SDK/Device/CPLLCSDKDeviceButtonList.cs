@@ -4,6 +4,7 @@
  */
 using System;
 using SOLNOTEC.BaseClass;
+using SOLNOTEC.SDK.Extension;
 
 namespace SOLNOTEC.SDK.Device
 {
@@ -15,7 +16,7 @@ namespace SOLNOTEC.SDK.Device
 		public Action<string> onConsole;
 
 		/// <summary>The list this device built.</summary>
-		protected SOLNOTEC.SDK.Extension.CPLLCSDKExtensionUIButtonList _list;
+		protected CPLLCSDKExtensionUIButtonList _list;
 
 		public CPLLCSDKDeviceButtonList(ICPLLCOwner owner, SOLNOTECListButtonsDevice device, string item, int number)
 		{
@@ -33,9 +34,9 @@ namespace SOLNOTEC.SDK.Device
 		/// <summary>
 		/// Builds the list: number buttons for the UI item, at most 100.
 		/// </summary>
-		protected virtual SOLNOTEC.SDK.Extension.CPLLCSDKExtensionUIButtonList newList(string item, int number)
+		protected virtual CPLLCSDKExtensionUIButtonList newList(string item, int number)
 		{
-			return new SOLNOTEC.SDK.Extension.CPLLCSDKExtensionUIButtonList(ownerDevice, device.coverType, 100, item, number);
+			return new CPLLCSDKExtensionUIButtonList(ownerDevice, device.coverType, 100, item, number);
 		}
 
 		/// <summary>

@@ -4,6 +4,7 @@
  */
 using SOLNOTEC.BaseClass;
 using Crestron.SimplSharp;
+using SOLNOTEC.SDK.Extension;
 
 namespace SOLNOTEC.SDK.Device
 {
@@ -20,16 +21,16 @@ namespace SOLNOTEC.SDK.Device
 		public CPLLCSDKDeviceListInterlock(ICPLLCOwner owner, SOLNOTECListButtonsDevice device, string item, int number = 10) : base(owner, device, item, number)
 		{
 		}
-		protected override SOLNOTEC.SDK.Extension.CPLLCSDKExtensionUIButtonList newList(string item, int number)
+		protected override CPLLCSDKExtensionUIButtonList newList(string item, int number)
 		{
 			onConsole?.Invoke($"CPLLCSDKDeviceListInterlock {Name}.newList uiItem {item} number {number}");
-			return new SDK.Extension.CPLLCSDKExtensionUIListInterlock(ownerDevice, device.coverType, 100, item, number);
+			return new CPLLCSDKExtensionUIListInterlock(ownerDevice, device.coverType, 100, item, number);
 		}
 
 		public string Current
 		{
 			// A null or non-interlock _list gives an empty string.
-			get { return (_list as SDK.Extension.CPLLCSDKExtensionUIListInterlock)?.Current ?? string.Empty; }
+			get { return (_list as CPLLCSDKExtensionUIListInterlock)?.Current ?? string.Empty; }
 		}
 
 		public void setMode(string mode)
@@ -37,7 +38,7 @@ namespace SOLNOTEC.SDK.Device
 			// This is logged even when _list is not an interlock list, and in that case setMode
 			// does nothing.
 			onConsole?.Invoke($"CPLLCSDKDeviceListInterlock {Name}.setMode mode {mode}");
-			(_list as SDK.Extension.CPLLCSDKExtensionUIListInterlock)?.setMode(mode);
+			(_list as CPLLCSDKExtensionUIListInterlock)?.setMode(mode);
 		}
 	}
 }

@@ -22,7 +22,7 @@ namespace SOLNOTEC.SDK.Extension
 		/// <param name="maxCount">The most buttons the list holds.</param>
 		/// <param name="item">The UI item, which names the buttons.</param>
 		/// <param name="number">How many buttons.</param>
-		public CPLLCSDKExtensionUIButtonList(SOLNOTEC.SDK.ICPLLCOwner owner, string coverType, int maxCount, string item, int number)
+		public CPLLCSDKExtensionUIButtonList(ICPLLCOwner owner, string coverType, int maxCount, string item, int number)
 		{
 			this.owner = owner;
 			this.coverType = coverType;

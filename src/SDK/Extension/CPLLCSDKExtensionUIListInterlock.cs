@@ -9,7 +9,7 @@ namespace SOLNOTEC.SDK.Extension
 	/// </summary>
 	public class CPLLCSDKExtensionUIListInterlock : CPLLCSDKExtensionUIButtonList
 	{
-		public CPLLCSDKExtensionUIListInterlock(SOLNOTEC.SDK.ICPLLCOwner owner, string coverType, int maxCount, string item, int number)
+		public CPLLCSDKExtensionUIListInterlock(ICPLLCOwner owner, string coverType, int maxCount, string item, int number)
 			: base(owner, coverType, maxCount, item, number)
 		{
 		}
