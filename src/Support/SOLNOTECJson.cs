@@ -30,11 +30,11 @@ namespace SOLNOTEC.Support
                 case JTokenType.Float:
                     return Convert.ToDouble(value.Value, CultureInfo.InvariantCulture);
                 case JTokenType.Boolean:
-                    return strict ? (double?)null : ((bool)value ? 1d : 0d);
+                    return strict ? null : ((bool)value ? 1d : 0d);
                 case JTokenType.String:
                     double parsed;
                     return !strict && double.TryParse((string)value, NumberStyles.Float, CultureInfo.InvariantCulture, out parsed)
-                        ? parsed : (double?)null;
+                        ? parsed : null;
             }
             return null;
         }
